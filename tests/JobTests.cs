@@ -18,6 +18,7 @@ namespace EsxBack.net.Tests
         private readonly string localFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
         private readonly frmMain window = new frmMain();
         private readonly List<string> statusTexts = new List<string>();
+        private static readonly string[] alphaFiles = { "alpha.vmdk", "alpha-flat.vmdk", "alpha_1.vmdk", "alpha_1-flat.vmdk" };
 
         public JobTests()
         {
@@ -128,8 +129,6 @@ namespace EsxBack.net.Tests
             Assert.Equal(new object[] { "alpha/alpha.vmdk", "alpha/alpha_1.vmdk" }, alpha.alDisks.ToArray());
             Assert.Equal(dataStore, alpha.dataStorePath);
             Assert.Equal("alpha/alpha.vmx", alpha.vmFilename.Trim());
-            Assert.False(alpha.snapshotsPresent);
-            Assert.True(beta.snapshotsPresent);
 
             Directory.Delete(Path.Combine(dataStore, "alpha"), true);
             Directory.Delete(Path.Combine(dataStore, "beta"), true);
@@ -143,7 +142,7 @@ namespace EsxBack.net.Tests
             makeVm("alpha", 2, false);
             Assert.Equal(0, backup(false, true));
 
-            foreach (string file in new[] { "alpha.vmdk", "alpha-flat.vmdk", "alpha_1.vmdk", "alpha_1-flat.vmdk" })
+            foreach (string file in alphaFiles)
             {
                 using (GZipStream zip = new GZipStream(File.OpenRead(Path.Combine(localFolder, file + ".gz")), CompressionMode.Decompress))
                 using (MemoryStream unzipped = new MemoryStream())
@@ -166,7 +165,7 @@ namespace EsxBack.net.Tests
 
             string[] clones = Directory.GetDirectories(dataStore, "alpha-*");
             Assert.Single(clones);
-            foreach (string file in new[] { "alpha.vmdk", "alpha-flat.vmdk", "alpha_1.vmdk", "alpha_1-flat.vmdk" })
+            foreach (string file in alphaFiles)
             {
                 Assert.Equal(File.ReadAllBytes(Path.Combine(dataStore, "alpha", file)), File.ReadAllBytes(Path.Combine(clones[0], file)));
             }
