@@ -42,6 +42,14 @@ namespace EsxBack.net
                     + ex.Message);
 
             }
+            finally
+            {
+                try
+                {
+                    ssh.Close();
+                }
+                catch { }
+            }
 
             return res;
         }
@@ -82,7 +90,7 @@ namespace EsxBack.net
                             if (thisVm.StartsWith("VMID", StringComparison.OrdinalIgnoreCase) == false)
                             {
                                 // get id
-                                string thisVmId = thisVm.Substring(0, thisVm.IndexOf(" ")).Trim();
+                                string thisVmId = thisVm.Substring(0, Math.Max(thisVm.IndexOf(" "), 0)).Trim();
                                 if (string.IsNullOrEmpty(thisVmId) == false)
                                 {
                                     try
@@ -430,8 +438,14 @@ namespace EsxBack.net
                                         BackgroundWorker bgw = new BackgroundWorker();
                                         bgw.DoWork += new DoWorkEventHandler(bgw_DoWork);
                                         string data = server + ":" + transmissionPort.ToString() + "*" + tName;
+                                        downloadDone.Reset();
                                         bgw.RunWorkerAsync(data);
                                         ssh.RunCommand(theCommand);
+                                        downloadDone.WaitOne();
+                                        if (downloadError != null)
+                                        {
+                                            throw new Exception(downloadError);
+                                        }
 
 
 
@@ -440,8 +454,14 @@ namespace EsxBack.net
                                         bgw = new BackgroundWorker();
                                         bgw.DoWork += new DoWorkEventHandler(bgw_DoWork);
                                         data = server + ":" + transmissionPort + "*" + ftName;
+                                        downloadDone.Reset();
                                         bgw.RunWorkerAsync(data);
                                         ssh.RunCommand(theCommand);
+                                        downloadDone.WaitOne();
+                                        if (downloadError != null)
+                                        {
+                                            throw new Exception(downloadError);
+                                        }
 
                                         for (int i = 0; i < cleanup.Count; i++)
                                         {
@@ -569,8 +589,20 @@ namespace EsxBack.net
         }
 
 
+        /// <summary>
+        /// Set by bgw_DoWork when its download ends.
+        /// </summary>
+        private static System.Threading.ManualResetEvent downloadDone = new System.Threading.ManualResetEvent(false);
+
+        /// <summary>
+        /// The error of the last download, or null.
+        /// </summary>
+        private static string downloadError;
+
         private static void bgw_DoWork(object sender, DoWorkEventArgs e)
         {
+            Socket s = null;
+            downloadError = null;
             try
             {
                 string theData = (string)e.Argument;
@@ -580,10 +612,8 @@ namespace EsxBack.net
                     System.Threading.Thread.Sleep(3000);
                     string[] endp = data[0].Split(':');
 
-                    IPEndPoint ep = new IPEndPoint(IPAddress.Parse(endp[0]), int.Parse(endp[1]));
-
-                    Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                    s.Connect(ep);
+                    s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                    s.Connect(endp[0], int.Parse(endp[1]));
 
 
                     long received = 0;
@@ -620,7 +650,15 @@ namespace EsxBack.net
             }
             catch(Exception ex)
             {
-                System.Windows.Forms.MessageBox.Show("Error downloading data:" + ex.Message);
+                downloadError = "Error downloading data:" + ex.Message;
+                if (s != null)
+                {
+                    s.Close();
+                }
+            }
+            finally
+            {
+                downloadDone.Set();
             }
         }
 

@@ -39,7 +39,7 @@ namespace EsxBack.net
             btnLogin.Click += new EventHandler(btnLogin_Click);
             btnBackup.Click += new EventHandler(btnBackup_Click);
             Controls.AddRange(new Control[] {
-                new Label { Location = new Point(12, 15), AutoSize = true, Text = "ESX host (IP):" }, txtServer,
+                new Label { Location = new Point(12, 15), AutoSize = true, Text = "ESX host:" }, txtServer,
                 new Label { Location = new Point(12, 43), AutoSize = true, Text = "User:" }, txtUser,
                 new Label { Location = new Point(12, 71), AutoSize = true, Text = "Password:" }, txtPass,
                 btnLogin, lvVms, chkKeep, chkDownload,

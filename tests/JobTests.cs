@@ -119,6 +119,8 @@ namespace EsxBack.net.Tests
         {
             makeVm("alpha", 2, false);
             makeVm("beta", 1, true);
+            // notes of two lines, the second without a space
+            File.AppendAllText(Path.Combine(dataStore, "alpha", "alpha.vmx"), "annotation = \"Web server|0Anightly\"\n");
             Assert.Equal(0, closingMessageBoxes(window.btnLogin.PerformClick));
 
             Assert.Equal(2, window.lvVms.Items.Count);
@@ -140,6 +142,7 @@ namespace EsxBack.net.Tests
         public void backupDownloadsTheDisksAndRemovesTheClone()
         {
             makeVm("alpha", 2, false);
+            window.txtServer.Text = "localhost";
             Assert.Equal(0, backup(false, true));
 
             foreach (string file in alphaFiles)
@@ -155,6 +158,11 @@ namespace EsxBack.net.Tests
             Assert.Empty(Directory.GetFiles(dataStore, "*.vmsn", SearchOption.AllDirectories));
             Assert.Contains(statusTexts, text => text.EndsWith(" bytes received"));
             Assert.Equal("Backup of alpha done.", window.lblStatus.Text);
+
+            // a local folder that cannot be made: a file stands there
+            window.txtTarget.Text = Path.Combine(localFolder, "alpha.vmdk.gz");
+            Assert.Equal(1, closingMessageBoxes(window.btnBackup.PerformClick));
+            Assert.Equal("Backup of alpha failed.", window.lblStatus.Text);
         }
 
         [Fact]
