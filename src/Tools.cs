@@ -1,6 +1,5 @@
 using System;
 using Tamir.SharpSsh;
-using System.Net;
 using System.Net.Sockets;
 using System.ComponentModel;
 using System.IO;
