@@ -107,12 +107,12 @@ namespace EsxBack.net
 
                                         if (idx > 0 && idx2 > 0)
                                         {
-                                            string tmpVer = openResult.Substring(idx, idx2 - idx);
-                                            idx = tmpVer.IndexOf("name = \"", StringComparison.OrdinalIgnoreCase);
+                                            string configSummary = openResult.Substring(idx, idx2 - idx);
+                                            idx = configSummary.IndexOf("name = \"", StringComparison.OrdinalIgnoreCase);
                                             if (idx >= 0)
                                             {
                                                 idx += 8;
-                                                string theName = tmpVer.Substring(idx, tmpVer.IndexOf("\"", idx) - idx);
+                                                string theName = configSummary.Substring(idx, configSummary.IndexOf("\"", idx) - idx);
 
                                                 Program.frmMain.setStatusText("Fetching VM datastore details for VM id:" + thisVmId, false);
 
