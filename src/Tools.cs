@@ -381,7 +381,7 @@ namespace EsxBack.net
                                             cleanup.Add("RF:" + targetFolder);
                                         }
                                         Program.frmMain.setStatusText("Cloning vmdk file:" + theVmdk.source, false);
-                                        theCommand = "vmkfstools -i " + shellQuote(theVmdk.source) + " -d thin " + shellQuote(theVmdk.target); ;
+                                        theCommand = "vmkfstools -i " + shellQuote(theVmdk.source) + " -d thin " + shellQuote(theVmdk.target);
                                         openResult = ssh.RunCommand(theCommand);
                                         if (openResult.IndexOf("Clone: 100% done", StringComparison.OrdinalIgnoreCase) > 0)
                                         {
@@ -410,10 +410,8 @@ namespace EsxBack.net
                                 }
                                 if (downloadFiles == true)
                                 {
-                                    foreach (string sTargetFilename in downloadlist)
+                                    foreach (string name in downloadlist)
                                     {
-                                        string name = sTargetFilename;
-
                                         string flatName = string.Empty;
                                         if (name.EndsWith("-flat.vmdk"))
                                         {
@@ -680,7 +678,7 @@ namespace EsxBack.net
             try
             {
                 scp.Connect();
-                scp.To(AppDomain.CurrentDomain.BaseDirectory.ToString() + "netcat", "/bin/netcat");
+                scp.To(AppDomain.CurrentDomain.BaseDirectory + "netcat", "/bin/netcat");
                 ssh.Connect();
                 ssh.RunCommand("chmod +x /bin/netcat");
                 res = true;
